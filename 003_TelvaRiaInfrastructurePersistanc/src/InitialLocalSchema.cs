@@ -7,6 +7,8 @@ using TelvaRia.Infrastructure.Persistance;
 
 namespace TelvaRia.Infrastructure.Persistance.Migrations
 {
+    [DbContext(typeof(LocalDbContext))]
+    [Migration("20250101000000_InitialLocalSchema")]
     public partial class InitialLocalSchema : Migration
     {
         /// <summary>
