@@ -3,9 +3,17 @@ using TelvaRia.Core.DTOs.Tenants;
 namespace TelvaRia.Desktop.Services;
 
 /// <summary>
+/// Activates this terminal with a one-time setup code from the portal.
+/// </summary>
+public interface ITenantProvisioningService
+{
+    Task<ProvisionResult> ProvisionAsync(string setupCode, string machineLabel);
+}
+
+/// <summary>
 /// Provision result record.
 /// </summary>
-public record ProvisionResult(bool Success, string ErrorMessage);
+public record ProvisionResult(bool Success, string? ErrorMessage);
 
 /// <summary>
 /// Unsynced data count record.

@@ -114,7 +114,7 @@ namespace TelvaRia.Desktop.Services
                 TerminalId = _context.Terminal.Id,
                 UserId = _context.ActiveUser.Id,
                 QuantityDelta = -c.Quantity,
-                MovementType = StockMovementType.Sold,
+                MovementType = StockMovementType.Sale,
                 OrderId = order.Id
             }).ToList();
 
@@ -125,7 +125,7 @@ namespace TelvaRia.Desktop.Services
 
             // A part-payment against a named Shopper records a payment row too, so the Shopper's
             // statement shows the cash that came in alongside the credit that went out.
-            if (shopper is not null && order.AmountPaidNow > 0m && mode == PaymentMode.AccountCredit)
+            if (shopper is not null && order.AmountPaidNow > 0m && mode == PaymentMode.Split)
             {
                 await db.ShopperPayments.AddAsync(new ShopperPayment
                 {

@@ -889,8 +889,8 @@ public class ReceiptService
     private static string PaymentModeDisplay(PaymentMode mode) => mode switch
     {
         PaymentMode.Cash => "Cash",
-        PaymentMode.MomoMtn => "MTN MoMo",
-        PaymentMode.MomoAirtel => "Airtel Money",
+        PaymentMode.MtnMomo => "MTN MoMo",
+        PaymentMode.AirtelMoney => "Airtel Money",
         PaymentMode.Credit => "Credit",
         PaymentMode.Split => "Split payment",
         _ => mode.ToString(),

@@ -99,7 +99,7 @@ public class SalesOrderService
             OrderCode     = SalesOrderNumber.Format(_terminalConfig.TerminalNumber, sequence),
             CreatedAt     = now,
             ExpiresAt     = now.Add(SalesOrderNumber.Lifetime),
-            Status        = SalesOrderStatus.Live,
+            Status        = SalesOrderStatus.Pending,
 
             SubtotalAmount = sale.SubtotalAmount,
             VatAmount      = sale.VatAmount,
@@ -204,7 +204,7 @@ public class SalesOrderService
     {
         // With no API key, or when not online, no request is made, and the caller gets a reason
         // instead.
-        if (_terminalConfig.TerminalApiKey is null || _connectivity.CurrentState != ConnectionState.Online)
+        if (_terminalConfig.TerminalApiKey is null || _connectivity.CurrentState != ConnectivityState.Online)
         {
             return new RecallResult(null,
                 $"Sales order {code} was not raised on this till, and the server cannot be reached to look for it.");
@@ -305,7 +305,7 @@ public class SalesOrderService
         // to sync is kept.
         return await db.SalesOrders
             .Where(o => o.ExpiresAt <= now &&
-                        (o.Status == SalesOrderStatus.Live || o.SyncedAt != null))
+                        (o.Status == SalesOrderStatus.Pending || o.SyncedAt != null))
             .ExecuteDeleteAsync(ct);
     }
 

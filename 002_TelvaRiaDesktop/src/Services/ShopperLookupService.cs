@@ -95,10 +95,10 @@ public class ShopperLookupService
             .Select(s => s.PulledBalance)
             .FirstOrDefaultAsync() ?? 0;
 
-        // Prepaid + Credit orders for this shopper that haven't synced yet.
+        // Split + Credit orders for this shopper that haven't synced yet.
         var pendingCharged = await db.Orders
             .Where(o => o.ShopperId == shopperId && o.SyncedAt == null && !o.IsVoided
-                        && (o.ModeOfPayment == PaymentMethod.Prepaid || o.ModeOfPayment == PaymentMethod.Credit))
+                        && (o.ModeOfPayment == PaymentMode.Split || o.ModeOfPayment == PaymentMode.Credit))
             .SumAsync(o => (decimal?)o.GrandTotal) ?? 0;
 
         // Payments toward the account that haven't synced yet.

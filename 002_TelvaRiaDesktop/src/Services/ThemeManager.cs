@@ -43,9 +43,9 @@ public static class ThemeManager
         {
             BusinessType.Restaurant  => Color.FromRgb(46, 204, 113),   // green
             BusinessType.Pharmacy    => Color.FromRgb(59, 130, 246),   // blue
-            BusinessType.Supermarket => Color.FromRgb(245, 158, 11),   // amber
-            BusinessType.FashionStore => Color.FromRgb(236, 72, 153),  // pink
-            BusinessType.Electronics => Color.FromRgb(239, 68, 68),    // red
+            BusinessType.Grocery     => Color.FromRgb(245, 158, 11),   // amber
+            BusinessType.Boutique    => Color.FromRgb(236, 72, 153),  // pink
+            BusinessType.Hardware    => Color.FromRgb(239, 68, 68),    // red
             _                        => Color.FromRgb(139, 92, 246),   // purple
         };
 

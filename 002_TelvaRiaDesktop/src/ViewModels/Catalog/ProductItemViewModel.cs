@@ -1,3 +1,5 @@
+using TelvaRia.Desktop.Models;
+
 namespace TelvaRia.Desktop.ViewModels.Catalog;
 
 public class ProductItemViewModel
@@ -16,6 +18,10 @@ public class ProductItemViewModel
     public bool IsVatExempt { get; init; }
     public string UnitOfMeasure { get; init; } = "Pcs";
     public string ExtendedPropertiesJson { get; init; } = "{}";
+    /// <summary>This branch's stock: snapshot baseline plus movements since.</summary>
+    public StockReading Stock { get; init; }
+    /// <summary>Stock movements at this branch still waiting to sync.</summary>
+    public decimal UnsyncedDelta { get; init; }
 
     public decimal MarginAmount => UnitPrice - CostPrice;
     /// <summary>

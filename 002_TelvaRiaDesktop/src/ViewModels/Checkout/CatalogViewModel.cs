@@ -317,8 +317,8 @@ public partial class CatalogViewModel : ObservableRecipient
         Dictionary<Guid, StockReading> stockLevels,
         Dictionary<Guid, List<string>> categoryNamesById)
     {
-        // When no business unit is set, Bakery is the type passed to TryParse.
-        var extras      = PharmacyExtrasReader.TryParse(p, _context.BusinessUnit?.Type ?? Core.Enums.BusinessType.Bakery);
+        // When no business unit is set, GeneralRetail is the type passed to TryParse.
+        var extras      = PharmacyExtrasReader.TryParse(p, _context.BusinessUnit?.Type ?? Core.Enums.BusinessType.GeneralRetail);
         string? expWarn = null;
         if (extras?.ExpiryDate is { } exp)
         {
@@ -344,11 +344,11 @@ public partial class CatalogViewModel : ObservableRecipient
             Stock           = stock,
             ReorderLevel    = p.ReorderLevel,
             IsVatExempt     = p.IsVatExempt,
+            BatchNumber       = extras?.BatchNumber,
+            ExpiryDate        = extras?.ExpiryDate,
+            ExpiryWarning     = expWarn,
+            RequiresPrescription = extras?.RequiresPrescription ?? false,
         };
-        card.BatchNumber       = extras?.BatchNumber;
-        card.ExpiryDate        = extras?.ExpiryDate;
-        card.ExpiryWarning     = expWarn;
-        card.RequiresPrescription = extras?.RequiresPrescription ?? false;
         card.State             = card.ComputeState();
         return card;
     }

@@ -106,7 +106,7 @@ public partial class SaleViewModel : ObservableRecipient
         {
             // The till is locked only when the sync state is offline-locked and no manager bypass
             // is in force.
-            _isOfflineLocked = msg.State == ConnectivityState.OfflineLocked
+            _isOfflineLocked = msg.State == ConnectivityState.Locked
                             && !_context.IsOfflineLockBypassed;
             _uiDispatcher.InvokeAsync(NotifyCheckoutCanExecute);
         });
@@ -704,7 +704,7 @@ public partial class SaleViewModel : ObservableRecipient
             // A pharmacy product's batch and expiry ride along with the new
             // line. Other business types, and a malformed payload, read as
             // none.
-            var pharmacyExtras = PharmacyExtrasReader.TryParse(product, _context.BusinessUnit?.Type ?? BusinessType.Fmcg);
+            var pharmacyExtras = PharmacyExtrasReader.TryParse(product, _context.BusinessUnit?.Type ?? BusinessType.GeneralRetail);
 
             var item = new CartItemViewModel
             {
@@ -818,7 +818,7 @@ public partial class SaleViewModel : ObservableRecipient
         get
         {
             // With no signed-in user the comparison is false, so the business setting decides.
-            if (_context.ActiveUser?.Role <= UserRole.Manager) return true;
+            if (_context.ActiveUser?.Role <= UserRole.BranchManager) return true;
             return _context.ResolvedSettings.AllowCashierDiscounts;
         }
     }
@@ -849,7 +849,7 @@ public partial class SaleViewModel : ObservableRecipient
         get
         {
             // With no signed-in user the comparison is false, so the business setting decides.
-            if (_context.ActiveUser?.Role <= UserRole.Manager) return true;
+            if (_context.ActiveUser?.Role <= UserRole.BranchManager) return true;
             return _context.ResolvedSettings.AllowCashierCredit;
         }
     }
@@ -1430,7 +1430,7 @@ public partial class SaleViewModel : ObservableRecipient
 
         LocalOrder order = await _orderService.CompleteSaleAsync(
             this,
-            dialog.AmountPaidNow > 0 ? PaymentMode.SplitCreditCash : PaymentMode.StoreCredit,
+            dialog.AmountPaidNow > 0 ? PaymentMode.Split : PaymentMode.Credit,
             dialog.MobileReference,
             dialog.CustomerPhone,
             shopper,

@@ -81,8 +81,8 @@ public partial class CustomersWithCreditViewModel : ObservableObject
         var pendingCharged = await db.Orders.AsNoTracking()
             .Where(o => o.ShopperId != null && shopperIds.Contains(o.ShopperId.Value)
                      && o.SyncedAt == null && !o.IsVoided
-                     && (o.ModeOfPayment == Core.Enums.PaymentMode.CreditSale
-                         || o.ModeOfPayment == Core.Enums.PaymentMode.Mixed))
+                     && (o.ModeOfPayment == Core.Enums.PaymentMode.Credit
+                         || o.ModeOfPayment == Core.Enums.PaymentMode.Split))
             .GroupBy(o => o.ShopperId!.Value)
             .Select(g => new { ShopperId = g.Key, Total = g.Sum(o => o.GrandTotal) })
             .ToDictionaryAsync(x => x.ShopperId, x => x.Total);
@@ -103,7 +103,7 @@ public partial class CustomersWithCreditViewModel : ObservableObject
             Id = s.Id,
             Name = s.Name,
             PhoneDisplay = UgandaPhoneNumber.FormatLocal(s.Phone) ?? s.Phone,
-            Balance = s.PulledBalance
+            Balance = (s.PulledBalance ?? 0)
                       + pendingCharged.GetValueOrDefault(s.Id)
                       - pendingPaid.GetValueOrDefault(s.Id),
             CreditLimit = s.CreditLimit
@@ -156,7 +156,7 @@ public partial class CustomersWithCreditViewModel : ObservableObject
         // branch of the business unit, so the lines need not add up to the balance.
         var sales = await db.Orders.AsNoTracking()
             .Where(o => o.ShopperId == shopper.Id && o.BranchId == branchId && !o.IsVoided &&
-                        (o.ModeOfPayment == Core.Enums.PaymentMode.CreditSale || o.ModeOfPayment == Core.Enums.PaymentMode.Mixed))
+                        (o.ModeOfPayment == Core.Enums.PaymentMode.Credit || o.ModeOfPayment == Core.Enums.PaymentMode.Split))
             .Select(o => new ShopperStatementLineViewModel(
                 o.TransactionDate, $"Sale {o.ReceiptNumber}", o.GrandTotal, true))
             .ToListAsync();
@@ -186,7 +186,7 @@ public partial class CustomersWithCreditViewModel : ObservableObject
         // the dialog receives them newest first.
         var openOrders = await db.Orders.AsNoTracking()
             .Where(o => o.ShopperId == SelectedShopper.Id && !o.IsVoided &&
-                        (o.ModeOfPayment == Core.Enums.PaymentMode.CreditSale || o.ModeOfPayment == Core.Enums.PaymentMode.Mixed))
+                        (o.ModeOfPayment == Core.Enums.PaymentMode.Credit || o.ModeOfPayment == Core.Enums.PaymentMode.Split))
             .OrderByDescending(o => o.TransactionDate)
             .Select(o => new ReceivePaymentDialog.OpenOrder(o.Id, o.ReceiptNumber, o.GrandTotal))
             .ToListAsync();
@@ -236,9 +236,9 @@ public partial class CustomersWithCreditViewModel : ObservableObject
     private bool AuthoriseCredit()
     {
         // The setting alone returns true for any role, cashiers included, with no PIN.
-        if (_context.ActiveUser?.Role is TelvaRia.Core.Enums.UserRole.SuperAdmin
-                                      or TelvaRia.Core.Enums.UserRole.BusinessAdmin
-                                      or TelvaRia.Core.Enums.UserRole.Manager
+        if (_context.ActiveUser?.Role is TelvaRia.Core.Enums.UserRole.PlatformAdmin
+                                      or TelvaRia.Core.Enums.UserRole.CustomerAdmin
+                                      or TelvaRia.Core.Enums.UserRole.BranchManager
             || _context.ResolvedSettings.AllowCashierCredit)
             return true;
 

@@ -27,29 +27,39 @@ public partial class LogExpenseViewModel : ObservableObject
     private readonly TerminalContextService _context;
     private readonly SyncEngine _syncEngine;
 
+    public LogExpenseViewModel(
+        IDbContextFactory<LocalDbContext> dbFactory,
+        TerminalContextService context,
+        SyncEngine syncEngine)
+    {
+        _dbFactory = dbFactory;
+        _context = context;
+        _syncEngine = syncEngine;
+    }
+
     [ObservableProperty] private decimal amount;
-    [ObservableProperty] private ObservableCollection<ExpenseCategory> categories;
+    [ObservableProperty] private ObservableCollection<ExpenseCategory> categories = new();
     [ObservableProperty] private ExpenseCategory? selectedCategory;
-    [ObservableProperty] private string description;
+    [ObservableProperty] private string description = string.Empty;
     [ObservableProperty] private ExpensePaymentMethod selectedPaymentMethod;
     [ObservableProperty] private string? receiptAttachmentPath;
     [ObservableProperty] private BitmapImage? receiptPreview;
     [ObservableProperty] private bool hasReceipt;
-    [ObservableProperty] private string errorMessage;
+    [ObservableProperty] private string errorMessage = string.Empty;
     [ObservableProperty] private bool isSaving;
 
     /// <summary>
     /// Recomputed only when SelectedPaymentMethod changes, so the view must raise the change
     /// through that property for bindings on this flag to refresh.
     /// </summary>
-    public bool IsCashDrawer => SelectedPaymentMethod == ExpensePaymentMethod.Cash;
+    public bool IsCashDrawer => SelectedPaymentMethod == ExpensePaymentMethod.CashDrawer;
 
     public IReadOnlyList<ExpensePaymentMethod> AvailablePaymentMethods { get; } = new[]
     {
-        ExpensePaymentMethod.Cash,
+        ExpensePaymentMethod.CashDrawer,
         ExpensePaymentMethod.BankTransfer,
         ExpensePaymentMethod.MobileMoney,
-        ExpensePaymentMethod.CheckVoucher
+        ExpensePaymentMethod.Other
     };
 
     public Action? RequestClose { get; set; }
@@ -180,8 +190,6 @@ public partial class LogExpenseViewModel : ObservableObject
 
         if (SelectedCategory is null)
         {
-            // Categories is assigned in InitializeAsync, which must run before saving or this line
-            // meets a null collection.
             ErrorMessage = Categories.Count == 0
                 ? "No expense categories are available. Synchronize this " +
                   "terminal to download the categories configured by the " +
@@ -208,7 +216,7 @@ public partial class LogExpenseViewModel : ObservableObject
 
         // CRITICAL FINANCIAL ACCOUNTABILITY:
         // If the paying source is Cash / Till Drawer, cashier MUST have an active open shift on this terminal.
-        if (SelectedPaymentMethod == ExpensePaymentMethod.Cash)
+        if (SelectedPaymentMethod == ExpensePaymentMethod.CashDrawer)
         {
             // The session must exist, not be logged out, and belong to this very terminal; a shift
             // open on another register does not count.

@@ -115,11 +115,10 @@ public partial class EndOfShiftViewModel : ObservableObject
             .Where(e => e.SessionId == session.Id && !e.IsVoided)
             .ToListAsync();
 
-        // Only Payment-mode, non-voided shopper payments from this session count toward expected
-        // cash.
+        // Only cash, non-voided shopper payments from this session count toward expected cash.
         var creditPayments = await db.ShopperPayments.AsNoTracking()
             .Where(p => p.SessionId == session.Id
-                     && p.Mode == Core.Enums.ShopperPaymentMode.Payment
+                     && p.Mode == Core.Enums.PaymentMode.Cash
                      && !p.IsVoided)
             .SumAsync(p => p.Amount);
 
@@ -130,16 +129,16 @@ public partial class EndOfShiftViewModel : ObservableObject
         // Split-tender orders add only AmountPaidNow, and only under their SplitTenderMode. Their
         // full GrandTotal never counts toward a tender.
         CashAmount = SumFor(orders, Core.Enums.PaymentMode.Cash) + SumForSplit(orders, Core.Enums.PaymentMode.Cash);
-        MtnMomoAmount = SumFor(orders, Core.Enums.PaymentMode.MTNMoMo) + SumForSplit(orders, Core.Enums.PaymentMode.MTNMoMo);
+        MtnMomoAmount = SumFor(orders, Core.Enums.PaymentMode.MtnMomo) + SumForSplit(orders, Core.Enums.PaymentMode.MtnMomo);
         AirtelAmount = SumFor(orders, Core.Enums.PaymentMode.AirtelMoney) + SumForSplit(orders, Core.Enums.PaymentMode.AirtelMoney);
         // Credit covers all Shopper orders plus the unpaid remainder of each split-tender order. A
         // 100,000 split order with 60,000 paid now by MTN adds 60,000 to MTN and 40,000 here.
-        CreditAmount = SumFor(orders, Core.Enums.PaymentMode.Shopper)
-            + orders.Where(o => o.ModeOfPayment == Core.Enums.PaymentMode.SplitTender)
+        CreditAmount = SumFor(orders, Core.Enums.PaymentMode.Credit)
+            + orders.Where(o => o.ModeOfPayment == Core.Enums.PaymentMode.Split)
                     .Sum(o => o.GrandTotal - o.AmountPaidNow);
 
         CashPayouts = expenses
-            .Where(e => e.PaymentMethod == Core.Enums.ExpensePaymentMethod.Cash)
+            .Where(e => e.PaymentMethod == Core.Enums.ExpensePaymentMethod.CashDrawer)
             .Sum(e => e.Amount);
         ExpenseCount = expenses.Count;
 
@@ -149,8 +148,8 @@ public partial class EndOfShiftViewModel : ObservableObject
         CreditPct = PctOf(CreditAmount);
 
         // Cash the drawer should hold: float plus cash sales plus credit repayments minus cash
-        // payouts. For example, 50,000 + 200,000 + 30,000 - 20,000 = 260,000. Repayments are
-        // summed whatever tender they used.
+        // payouts. For example, 50,000 + 200,000 + 30,000 - 20,000 = 260,000. Only cash repayments
+        // reach the drawer.
         ExpectedCash = OpeningFloat + CashAmount + creditPayments - CashPayouts;
 
         var buId = _context.BusinessUnit?.Id;
@@ -184,7 +183,7 @@ public partial class EndOfShiftViewModel : ObservableObject
         List<Core.Entities.Orders.LocalOrder> orders,
         Core.Enums.PaymentMode tenderMode)
         => orders
-            .Where(o => o.ModeOfPayment == Core.Enums.PaymentMode.SplitTender
+            .Where(o => o.ModeOfPayment == Core.Enums.PaymentMode.Split
                      && o.SplitTenderMode == tenderMode)
             .Sum(o => o.AmountPaidNow);
 

@@ -42,7 +42,7 @@ public partial class BranchManagerPinDialog : Window
         await using var db = await _factory.CreateDbContextAsync();
         var managers = await db.Users
             .Where(u =>
-                u.Role == UserRole.Manager &&
+                u.Role == UserRole.BranchManager &&
                 u.IsActive &&
                 !u.IsDeleted &&
                 (u.BusinessUnitId == _businessUnitId || u.BusinessUnitId == null))
@@ -159,7 +159,7 @@ public partial class BranchManagerPinDialog : Window
         var manager = await db.Users.FirstOrDefaultAsync(u =>
             u.Id == _selectedManager.Id &&
             u.PinHash == hash &&
-            u.Role == UserRole.Manager &&
+            u.Role == UserRole.BranchManager &&
             u.IsActive &&
             !u.IsDeleted);
 

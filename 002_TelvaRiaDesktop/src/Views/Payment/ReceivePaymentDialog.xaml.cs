@@ -52,7 +52,7 @@ public partial class ReceivePaymentDialog : Window
         TitleText.Text = "Receive Payment";
         SubtitleText.Text = $"{shopperName} currently owes UGX {currentBalance:N0}.";
 
-        ModeCombo.ItemsSource = new[] { PaymentMode.Cash, PaymentMode.MtnMoney, PaymentMode.AirtelMoney };
+        ModeCombo.ItemsSource = new[] { PaymentMode.Cash, PaymentMode.MtnMomo, PaymentMode.AirtelMoney };
         ModeCombo.SelectedIndex = 0;
 
         // The leading null entry means "no order", so the payment can go to the balance without
@@ -86,7 +86,7 @@ public partial class ReceivePaymentDialog : Window
     {
         // No selection is treated as cash, so the mobile panel stays hidden.
         var mode = ModeCombo.SelectedItem is PaymentMode pm ? pm : PaymentMode.Cash;
-        bool isMobile = mode is PaymentMode.MtnMoney or PaymentMode.AirtelMoney;
+        bool isMobile = mode is PaymentMode.MtnMomo or PaymentMode.AirtelMoney;
         MobileMoneyPanel.Visibility = isMobile ? Visibility.Visible : Visibility.Collapsed;
 
         FormField.ClearError(ModeError, ModeCombo);
@@ -126,7 +126,7 @@ public partial class ReceivePaymentDialog : Window
 
         // For cash, CustomerPhone and MobileReference stay null, even if the mobile fields were
         // filled before the method was switched.
-        bool isMobile = Mode is PaymentMode.MtnMoney or PaymentMode.AirtelMoney;
+        bool isMobile = Mode is PaymentMode.MtnMomo or PaymentMode.AirtelMoney;
         if (isMobile)
         {
             CustomerPhone = PhoneInput.Text;
@@ -157,7 +157,7 @@ public partial class ReceivePaymentDialog : Window
                 ModeCombo);
 
         bool mobileOk = true;
-        if (mode is PaymentMode.MtnMoney or PaymentMode.AirtelMoney)
+        if (mode is PaymentMode.MtnMomo or PaymentMode.AirtelMoney)
         {
             var phoneOk = UgandaPhoneNumber.IsComplete(PhoneInput.Text);
             var refOk = !string.IsNullOrWhiteSpace(ReferenceInput.Text);

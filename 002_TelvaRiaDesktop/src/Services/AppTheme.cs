@@ -1,0 +1,7 @@
+namespace TelvaRia.Desktop.Services;
+
+public enum AppTheme
+{
+    Light,
+    Dark
+}

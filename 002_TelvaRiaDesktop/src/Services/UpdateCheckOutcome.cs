@@ -1,0 +1,11 @@
+namespace TelvaRia.Desktop.Services;
+
+public enum UpdateCheckOutcome
+{
+    NotInstalled,
+    NotProvisioned,
+    UpToDate,
+    UpdateAvailable,
+    ReadyToInstall,
+    Failed
+}
