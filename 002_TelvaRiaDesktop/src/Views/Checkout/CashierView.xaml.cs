@@ -1,3 +1,4 @@
+using TelvaRia.Desktop.Services;
 using TelvaRia.Desktop.ViewModels.Checkout;
 using System.Windows;
 using System.Windows.Controls;
@@ -23,7 +24,12 @@ public partial class CashierView : UserControl
     }
 
     private void OnLoaded(object sender, RoutedEventArgs e)
-        => BarcodeInput.Focus();
+    {
+        // The scan router takes only a TextBox, so the ComboBox's own text box is the scan target.
+        if (BarcodeInput.Template.FindName("PART_EditableTextBox", BarcodeInput) is TextBox box)
+            BarcodeScanRouter.SetIsScanTarget(box, true);
+        BarcodeInput.Focus();
+    }
 
     private void OnBarcodeTextChanged(object sender, TextChangedEventArgs e)
         => Vm.UpdateProductSuggestions(BarcodeInput.Text);

@@ -43,6 +43,9 @@ public partial class StockIntakeView : UserControl
         // Suggestions load before focus lands so the first scan already has a list to narrow.
         Loaded += async (_, _) =>
         {
+            // The scan router takes only a TextBox, so the ComboBox's own text box is the scan target.
+            if (BarcodeInput.Template.FindName("PART_EditableTextBox", BarcodeInput) is TextBox box)
+                BarcodeScanRouter.SetIsScanTarget(box, true);
             await viewModel.LoadProductSuggestionsAsync();
             BarcodeInput.Focus();
         };
