@@ -3,8 +3,8 @@ using System.Collections.ObjectModel;
 namespace TelvaRia.Desktop.ViewModels.Checkout;
 
 /// <summary>
-/// Compile stand-in for the WPF SaleViewModel, which SalesOrderService.SaveAsync takes; the sync
-/// tests link SalesOrderService for its purge and never save a basket.
+/// Compile stand-in for the WPF SaleViewModel: the members OrderService and SalesOrderService read
+/// from the basket they save.
 /// </summary>
 public class SaleViewModel
 {
