@@ -42,8 +42,6 @@ app.MapPost("/api/terminals/provision", (ProvisionTerminalRequest request) =>
         terminal.ProvisionedMachineId = request.MachineId;
         if (!string.IsNullOrWhiteSpace(request.MachineLabel))
             terminal.Label = request.MachineLabel.Trim();
-        terminal.SetupCodeHash = null;
-        terminal.SetupCodeExpiresAt = null;
         return Results.Ok(new ProvisionTerminalResponse(key, terminal.TerminalNumber, terminal, branch, unit, customer));
     }
 });
@@ -161,7 +159,7 @@ app.MapGet("/api/sync/shopper-balance", (HttpRequest http, Guid shopperId) => st
 app.MapGet("/api/sync/receipts", (HttpRequest http, string receiptNumber) => store.Locked(http, t =>
 {
     var unit = store.UnitOf(store.BranchOf(t));
-    return Results.Ok(store.Orders.Where(o => o.ReceiptNumber == receiptNumber && store.UnitIdOf(o.BranchId) == unit.Id)
+    return Results.Ok(store.Orders.Where(o => string.Equals(o.ReceiptNumber, receiptNumber.Trim(), StringComparison.OrdinalIgnoreCase) && store.UnitIdOf(o.BranchId) == unit.Id)
         .Select(o => store.Receipt(o, unit)).ToList());
 }));
 

@@ -61,7 +61,7 @@ public class LocalStoreTests
             await db.SaveChangesAsync();
         }
 
-        var found = await new ProductLookupService(store, BranchStockCache.Load()).SearchAsync("sugar", unit);
+        var found = await new ProductLookupService(store, new BranchStockCache()).SearchAsync("sugar", unit);
 
         Assert.Equal("Sugar 1kg", Assert.Single(found).Name);
     }

@@ -68,11 +68,12 @@ public partial class SalesLookupViewModel : ObservableObject
 
         await using var db = await _dbFactory.CreateDbContextAsync();
 
-        var from = FromDate.Date;
+        // The dates are the till's local days; TransactionDate is stored in UTC.
+        var from = FromDate.Date.ToUniversalTime();
         // Adding one day and comparing with "<" makes the range run to the end of ToDate, so
         // FromDate and ToDate both set to 3 March cover 3 March 00:00 up to, but not including, 4
         // March 00:00.
-        var to = ToDate.Date.AddDays(1);
+        var to = ToDate.Date.AddDays(1).ToUniversalTime();
 
         var query = db.Orders
             .AsNoTracking()
