@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using TelvaRia.Desktop.Models;
+using TelvaRia.Desktop.Services;
 
 namespace TelvaRia.Desktop.ViewModels.Checkout;
 
@@ -51,6 +52,32 @@ public class ProductSuggestionItem
         Stock.Pending > 0
             ? $"incl. +{Stock.Pending} not yet synced"
             : $"incl. {Stock.Pending} not yet synced";
+
+    /// <summary>
+    /// Every live product of the unit as a row, with its categories and this branch's stock
+    /// (StockReading.Zero for every product when there is no branch). Read once per reload, not
+    /// once per product.
+    /// </summary>
+    public static async Task<List<ProductSuggestionItem>> LoadAllAsync(
+        ProductLookupService lookup, Guid businessUnitId, Guid branchId)
+    {
+        var products = await lookup.SearchAsync(string.Empty, businessUnitId);
+        var stock = branchId == Guid.Empty
+            ? new Dictionary<Guid, StockReading>()
+            : await lookup.GetBranchStockReadingsAsync(branchId);
+        var categoryNamesById = await lookup.GetCategoryNamesByProductAsync(businessUnitId);
+
+        return products.Select(p => new ProductSuggestionItem
+        {
+            ProductId = p.Id,
+            Name = p.Name,
+            Barcode = p.Barcode,
+            Categories = categoryNamesById.GetValueOrDefault(p.Id, []),
+            UnitPrice = p.UnitPrice,
+            ReorderLevel = p.ReorderLevel,
+            Stock = stock.GetValueOrDefault(p.Id, StockReading.Zero)
+        }).ToList();
+    }
 
     /// <summary>
     /// Controls that show the item as text display its name.

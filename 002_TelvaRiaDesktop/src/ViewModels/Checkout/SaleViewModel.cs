@@ -297,30 +297,11 @@ public partial class SaleViewModel : ObservableRecipient
         await _suggestionGate.WaitAsync();
         try
         {
-        IList<LocalProduct> products = await _lookup.SearchAsync(string.Empty, buId);
-
         // With no branch, every product shows StockReading.Zero.
-        Guid branchId = _context.Branch?.Id ?? Guid.Empty;
-        var stock = branchId == Guid.Empty
-            ? new Dictionary<Guid, TelvaRia.Desktop.Models.StockReading>()
-            : await _lookup.GetBranchStockReadingsAsync(branchId);
-
-        // Fetched once with the products rather than once per product.
-        var categoryNamesById = await _lookup.GetCategoryNamesByProductAsync(buId);
+        _allSuggestions = await ProductSuggestionItem.LoadAllAsync(_lookup, buId, _context.Branch?.Id ?? Guid.Empty);
 
         // The stock figures were just read, so re-check how fresh they are.
         RefreshStockFreshness();
-
-        _allSuggestions = products.Select(p => new ProductSuggestionItem
-        {
-            ProductId = p.Id,
-            Name = p.Name,
-            Barcode = p.Barcode,
-            Categories = categoryNamesById.GetValueOrDefault(p.Id, []),
-            UnitPrice = p.UnitPrice,
-            ReorderLevel = p.ReorderLevel,
-            Stock = stock.GetValueOrDefault(p.Id, TelvaRia.Desktop.Models.StockReading.Zero)
-        }).ToList();
 
         UpdateProductSuggestions(_suggestionQuery);
         }

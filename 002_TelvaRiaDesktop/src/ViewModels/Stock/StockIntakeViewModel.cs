@@ -7,7 +7,6 @@ using TelvaRia.Core.Entities.Products;
 using TelvaRia.Core.Entities.Stock;
 using TelvaRia.Core.Enums;
 using TelvaRia.Desktop.Messages;
-using TelvaRia.Desktop.Models;
 using TelvaRia.Desktop.Services;
 using TelvaRia.Desktop.ViewModels.Checkout;
 using TelvaRia.Desktop.Views.Payment;
@@ -74,24 +73,7 @@ public partial class StockIntakeViewModel : ObservableRecipient
         await _suggestionGate.WaitAsync();
         try
         {
-            var products = await _lookup.SearchAsync(string.Empty, buId);
-            Guid branchId = _context.Branch?.Id ?? Guid.Empty;
-            var stock = branchId == Guid.Empty
-                ? new Dictionary<Guid, StockReading>()
-                : await _lookup.GetBranchStockReadingsAsync(branchId);
-            var categoryNamesById = await _lookup.GetCategoryNamesByProductAsync(buId);
-
-            _allSuggestions = products.Select(p => new ProductSuggestionItem
-            {
-                ProductId = p.Id,
-                Name = p.Name,
-                Barcode = p.Barcode,
-                Categories = categoryNamesById.GetValueOrDefault(p.Id, []),
-                UnitPrice = p.UnitPrice,
-                ReorderLevel = p.ReorderLevel,
-                Stock = stock.GetValueOrDefault(p.Id, StockReading.Zero)
-            }).ToList();
-
+            _allSuggestions = await ProductSuggestionItem.LoadAllAsync(_lookup, buId, _context.Branch?.Id ?? Guid.Empty);
             UpdateProductSuggestions(_suggestionQuery);
         }
         finally
