@@ -126,20 +126,20 @@ public partial class App : Application
         services.AddSingleton<SaleViewModel>();
         services.AddSingleton<CatalogViewModel>();
         services.AddSingleton<StockIntakeViewModel>();
-        services.AddSingleton<EndOfShiftViewModel>();
         services.AddSingleton<SettingsViewModel>();
         services.AddTransient<LoginViewModel>();
         services.AddTransient<ProvisioningViewModel>();
+        services.AddTransient<EndOfShiftViewModel>();
         services.AddTransient<SalesLookupViewModel>();
         services.AddTransient<CustomersWithCreditViewModel>();
         services.AddTransient<CatalogManagementViewModel>();
         services.AddTransient<LogExpenseViewModel>();
 
         services.AddSingleton<MainWindow>();
-        services.AddSingleton<EndOfShiftView>();
         services.AddSingleton<SettingsView>();
         services.AddTransient<LoginView>();
         services.AddTransient<ProvisioningView>();
+        services.AddTransient<EndOfShiftView>();
         services.AddTransient<SalesLookupView>();
         services.AddTransient<CustomersWithCreditView>();
         services.AddTransient<StockIntakeView>();

@@ -326,6 +326,8 @@ public partial class EndOfShiftViewModel : ObservableObject
             // first 500 characters.
             tracked.ShiftNote = trimmed.Length == 0 ? null : trimmed[..Math.Min(trimmed.Length, 500)];
             tracked.HandedOverToUserId = HandOverToUser?.Id;
+            // The closed shift goes up on the next sync pass, even if it was pushed while open.
+            tracked.SyncedAt = null;
 
             await db.SaveChangesAsync();
         }

@@ -24,7 +24,7 @@ public partial class EndOfShiftView : UserControl
         // Every visit reloads the shift figures.
         if (DataContext is EndOfShiftViewModel viewModel)
         {
-            // The view is reused, so figures are not cached from an earlier visit.
+            // Each visit gets a new view and view model, so no count, note or hand-over carries over.
             await viewModel.LoadShiftDataAsync();
         }
     }
