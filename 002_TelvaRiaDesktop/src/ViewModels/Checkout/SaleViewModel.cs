@@ -1613,7 +1613,7 @@ public partial class SaleViewModel : ObservableRecipient
             CartItems.Add(item);
         }
 
-        ActiveTab.DiscountAmount = salesOrder.DiscountAmount;
+        DiscountAmount = salesOrder.DiscountAmount;
         ActiveTab.CustomerName = salesOrder.CustomerName;
         ActiveTab.CustomerPhone = salesOrder.CustomerPhone;
 

@@ -76,7 +76,7 @@ public partial class CustomersWithCreditViewModel : ObservableObject
         var shopperIds = shoppers.Select(s => s.Id).ToList();
 
         // Only orders not yet synced are added; synced ones are assumed already inside
-        // PulledBalance, so counting them here would charge the shopper twice. Mixed orders add
+        // PulledBalance, so counting them here would charge the shopper twice. Split orders add
         // their whole GrandTotal, not just the credit part.
         var pendingCharged = await db.Orders.AsNoTracking()
             .Where(o => o.ShopperId != null && shopperIds.Contains(o.ShopperId.Value)
@@ -158,13 +158,13 @@ public partial class CustomersWithCreditViewModel : ObservableObject
             .Where(o => o.ShopperId == shopper.Id && o.BranchId == branchId && !o.IsVoided &&
                         (o.ModeOfPayment == Core.Enums.PaymentMode.Credit || o.ModeOfPayment == Core.Enums.PaymentMode.Split))
             .Select(o => new ShopperStatementLineViewModel(
-                o.TransactionDate, $"Sale {o.ReceiptNumber}", o.GrandTotal, true))
+                o.TransactionDate.ToLocalTime(), $"Sale {o.ReceiptNumber}", o.GrandTotal, true))
             .ToListAsync();
 
         var payments = await db.ShopperPayments.AsNoTracking()
             .Where(p => p.ShopperId == shopper.Id && p.BranchId == branchId && !p.IsVoided)
             .Select(p => new ShopperStatementLineViewModel(
-                p.ReceivedAt, $"Payment ({p.Mode})", p.Amount, false))
+                p.ReceivedAt.ToLocalTime(), $"Payment ({p.Mode})", p.Amount, false))
             .ToListAsync();
 
         // Sales and payments are combined before sorting, so the two kinds interleave strictly by
