@@ -76,13 +76,15 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// The shell is only in the window while no overlay is up; the layout follows the terminal's
-    /// setting (no setting means the cashier layout) each time it comes back.
+    /// The shell is only in the window while no overlay is up; the layout and the checkout's
+    /// auto-print follow the terminal's settings (no layout means the cashier layout) each time it
+    /// comes back.
     /// </summary>
     private void OnScreenChanged()
     {
         var overlay = OverlayHost.Content;
         ShellHost.Content = overlay is null ? PickLayout() : null;
+        _sale.AutoPrintReceipt = _config.AutoPrintReceipt;
         ScreenButtons.Visibility = overlay is LoginView or ProvisioningView
             ? Visibility.Collapsed
             : Visibility.Visible;
