@@ -119,7 +119,6 @@ public partial class App : Application
         services.AddSingleton<ShopperLookupService>();
         services.AddSingleton<SyncEngine>();
         services.AddSingleton<TerminalProvisioningService>();
-        services.AddSingleton<ITenantProvisioningService>(sp => sp.GetRequiredService<TerminalProvisioningService>());
 
         // The cart is one sale shown by either layout, and these view models register for
         // messages (or outlive their view), so each exists once.

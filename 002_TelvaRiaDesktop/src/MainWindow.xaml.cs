@@ -173,6 +173,4 @@ public partial class MainWindow : Window
     {
         new LogExpenseDialog(_services.GetRequiredService<LogExpenseViewModel>()) { Owner = this }.ShowDialog();
     }
-
-    private void OnToggleThemeClick(object sender, RoutedEventArgs e) => ThemeManager.Toggle();
 }
