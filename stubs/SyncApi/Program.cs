@@ -90,7 +90,8 @@ app.MapPost("/api/sync/pull", (HttpRequest http, SyncCursor cursor) => store.Loc
         expenseCategories, expenses, shoppers, payments));
 }));
 
-// Upserts every row by Id; a sale whose receipt number another sale of the unit holds is refused.
+// Upserts every row by Id; a sale whose receipt number another sale of the unit holds is refused,
+// with its stock movements and payments.
 app.MapPost("/api/sync/push", (HttpRequest http, SyncPushRequest push) => store.Locked(http, t =>
 {
     if (push.TerminalId != t.Id)
@@ -114,18 +115,29 @@ app.MapPost("/api/sync/push", (HttpRequest http, SyncPushRequest push) => store.
         }
     }
 
+    // Rows of a refused sale are refused with it, with its code and reason, under their own type and Id.
+    var refused = new Dictionary<Guid, SyncRejectedItem>();
+    IEnumerable<T> NotRefused<T>(IEnumerable<T>? rows, Func<T, Guid?> orderOf) where T : IPushSyncable
+    {
+        foreach (var row in rows ?? [])
+            if (orderOf(row) is { } orderId && refused.TryGetValue(orderId, out var refusal))
+                rejected.Add(refusal with { EntityType = typeof(T).Name, Id = row.Id });
+            else
+                yield return row;
+    }
+
     Put(store.Shoppers, push.Shoppers);
     foreach (var order in push.Orders ?? [])
     {
         var unitId = store.UnitIdOf(order.BranchId);
         if (store.Orders.Any(o => o.Id != order.Id && o.ReceiptNumber == order.ReceiptNumber && store.UnitIdOf(o.BranchId) == unitId))
-            rejected.Add(new SyncRejectedItem(nameof(LocalOrder), order.Id,
+            rejected.Add(refused[order.Id] = new SyncRejectedItem(nameof(LocalOrder), order.Id,
                 $"Receipt number {order.ReceiptNumber} is already held by another sale of this business unit.",
                 SyncRejectionCodes.ReceiptNumberTaken));
         else
             Put(store.Orders, [order]);
     }
-    Put(store.StockMovements, push.StockMovements);
+    Put(store.StockMovements, NotRefused(push.StockMovements, m => m.OrderId));
     Put(store.Sessions, push.TerminalSessions);
     Put(store.StockTransfers, push.StockTransfers);
     Put(store.Products, push.Products);
@@ -134,7 +146,7 @@ app.MapPost("/api/sync/push", (HttpRequest http, SyncPushRequest push) => store.
     Put(store.SalesOrders, push.SalesOrders);
     Put(store.ExpenseCategories, push.ExpenseCategories);
     Put(store.Expenses, push.Expenses);
-    Put(store.ShopperPayments, push.ShopperPayments);
+    Put(store.ShopperPayments, NotRefused(push.ShopperPayments, p => p.OrderId));
 
     // A shopper whose balance moved is numbered again, so the next pull carries the new balance.
     var owing = (push.Orders ?? []).Select(o => o.ShopperId).Concat((push.ShopperPayments ?? []).Select(p => (Guid?)p.ShopperId)).ToHashSet();

@@ -14,6 +14,7 @@ using TelvaRia.Core.Entities.Tenant;
 using TelvaRia.Core.Entities.Users;
 using TelvaRia.Core.Enums;
 using TelvaRia.Core.Sync;
+using TelvaRia.Desktop.Services;
 
 namespace TelvaRia.Stubs.SyncApi;
 
@@ -96,20 +97,7 @@ public class SyncStore
     public CustomerSettings ResolveSettings(Branch branch)
     {
         var unit = UnitOf(branch);
-        var c = Customers.First(x => x.Id == unit.CustomerId).Settings;
-        CustomerSettingsOverride u = unit.SettingsOverride ?? new(), b = branch.SettingsOverride ?? new();
-        return new CustomerSettings
-        {
-            OfflineLimitHours = b.OfflineLimitHours ?? u.OfflineLimitHours ?? c.OfflineLimitHours,
-            DefaultVatRate = b.DefaultVatRate ?? u.DefaultVatRate ?? c.DefaultVatRate,
-            MtnMomoEnabled = b.MtnMomoEnabled ?? u.MtnMomoEnabled ?? c.MtnMomoEnabled,
-            AirtelMoneyEnabled = b.AirtelMoneyEnabled ?? u.AirtelMoneyEnabled ?? c.AirtelMoneyEnabled,
-            CreditSalesEnabled = b.CreditSalesEnabled ?? u.CreditSalesEnabled ?? c.CreditSalesEnabled,
-            AllowCashierDiscounts = b.AllowCashierDiscounts ?? u.AllowCashierDiscounts ?? c.AllowCashierDiscounts,
-            AllowCashierCredit = b.AllowCashierCredit ?? u.AllowCashierCredit ?? c.AllowCashierCredit,
-            ReceiptFooterText = b.ReceiptFooterText ?? u.ReceiptFooterText ?? c.ReceiptFooterText,
-            LogoPath = b.LogoPath ?? u.LogoPath ?? c.LogoPath,
-        };
+        return new SettingsCascadeService().Resolve(Customers.First(c => c.Id == unit.CustomerId), unit, branch);
     }
 
     /// <summary>A sale as another branch's till would print it: names joined in from the portal's rows.</summary>
