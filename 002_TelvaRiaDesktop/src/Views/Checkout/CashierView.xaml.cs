@@ -91,7 +91,9 @@ public partial class CashierView : UserControl
                 if (Vm.SaveAsSalesOrderCommand.CanExecute(null)) Vm.SaveAsSalesOrderCommand.Execute(null);
                 e.Handled = true;
                 break;
+            // WPF reports F10 as a system key, with the key itself in SystemKey.
             case Key.F10:
+            case Key.System when e.SystemKey == Key.F10:
                 if (Vm.StoreCreditCheckoutCommand.CanExecute(null)) Vm.StoreCreditCheckoutCommand.Execute(null);
                 e.Handled = true;
                 break;

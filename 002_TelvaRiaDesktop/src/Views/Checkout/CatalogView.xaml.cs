@@ -103,7 +103,9 @@ public partial class CatalogView : UserControl
                 if (sale.SaveAsSalesOrderCommand.CanExecute(null)) sale.SaveAsSalesOrderCommand.Execute(null);
                 e.Handled = true;
                 break;
+            // WPF reports F10 as a system key, with the key itself in SystemKey.
             case Key.F10:
+            case Key.System when e.SystemKey == Key.F10:
                 if (sale.StoreCreditCheckoutCommand.CanExecute(null)) sale.StoreCreditCheckoutCommand.Execute(null);
                 e.Handled = true;
                 break;
