@@ -225,7 +225,7 @@ public partial class EndOfShiftViewModel : ObservableObject
 
         // Preselects the receipt printer. If it can't be found, the dialog's own choice stands.
         if (!string.IsNullOrWhiteSpace(_terminalConfig.ReceiptPrinterName))
-            try { dialog.PrintQueue = new LocalPrintServer().GetPrintQueue(_terminalConfig.ReceiptPrinterName); }
+            try { using var server = new LocalPrintServer(); dialog.PrintQueue = server.GetPrintQueue(_terminalConfig.ReceiptPrinterName); }
             catch { /* printer not found — user can select manually */ }
 
         // Restore focus to the main window after the modal print dialog closes.
@@ -313,23 +313,33 @@ public partial class EndOfShiftViewModel : ObservableObject
         IsClosing = true;
         CloseError = string.Empty;
 
-        await using var db = await _dbFactory.CreateDbContextAsync();
-        var tracked = await db.Sessions.FindAsync(_context.ActiveSession.Id);
-
-        // If the session row is missing, nothing is saved, but the local session still ends below.
-        if (tracked is not null)
+        // A failed save leaves the shift open: the error is shown and Close can be pressed again.
+        try
         {
-            var trimmed = ShiftNote.Trim();
-            tracked.ClosingFloat = ActualCashCounted;
-            tracked.LogoutAt = DateTime.UtcNow;
-            // Blank or whitespace-only notes are stored as null, and longer notes are cut to their
-            // first 500 characters.
-            tracked.ShiftNote = trimmed.Length == 0 ? null : trimmed[..Math.Min(trimmed.Length, 500)];
-            tracked.HandedOverToUserId = HandOverToUser?.Id;
-            // The closed shift goes up on the next sync pass, even if it was pushed while open.
-            tracked.SyncedAt = null;
+            await using var db = await _dbFactory.CreateDbContextAsync();
+            var tracked = await db.Sessions.FindAsync(_context.ActiveSession.Id);
 
-            await db.SaveChangesAsync();
+            // If the session row is missing, nothing is saved, but the local session still ends below.
+            if (tracked is not null)
+            {
+                var trimmed = ShiftNote.Trim();
+                tracked.ClosingFloat = ActualCashCounted;
+                tracked.LogoutAt = DateTime.UtcNow;
+                // Blank or whitespace-only notes are stored as null, and longer notes are cut to their
+                // first 500 characters.
+                tracked.ShiftNote = trimmed.Length == 0 ? null : trimmed[..Math.Min(trimmed.Length, 500)];
+                tracked.HandedOverToUserId = HandOverToUser?.Id;
+                // The closed shift goes up on the next sync pass, even if it was pushed while open.
+                tracked.SyncedAt = null;
+
+                await db.SaveChangesAsync();
+            }
+        }
+        catch (Exception ex)
+        {
+            CloseError = "The shift could not be closed: " + ex.Message;
+            IsClosing = false;
+            return;
         }
 
         // Taken before EndSession so the logout message carries the cashier who closed the shift.
