@@ -120,8 +120,10 @@ public partial class CustomersWithCreditViewModel : ObservableObject
     {
         IEnumerable<ShopperRowViewModel> filtered = _allResults;
 
+        // The selected shopper stays listed, so a payment that settles the balance keeps the
+        // statement it was taken against on screen.
         if (PendingBalanceOnly)
-            filtered = filtered.Where(s => s.Balance > 0);
+            filtered = filtered.Where(s => s.Balance > 0 || s.Id == SelectedShopper?.Id);
 
         // Matches against the formatted phone, so the search has to be typed the way PhoneDisplay
         // shows the number.
@@ -141,7 +143,7 @@ public partial class CustomersWithCreditViewModel : ObservableObject
     {
         PaymentMessage = string.Empty;
         // Fire-and-forget: the handler cannot be async. If the selection changes quickly, an
-        // earlier load can finish last and overwrite the newer statement.
+        // earlier load can finish last; it then shows nothing, as its shopper is no longer selected.
         _ = LoadStatementAsync(value);
     }
 
@@ -166,6 +168,8 @@ public partial class CustomersWithCreditViewModel : ObservableObject
             .Select(p => new ShopperStatementLineViewModel(
                 p.ReceivedAt.ToLocalTime(), $"Payment ({p.Mode})", p.Amount, false))
             .ToListAsync();
+
+        if (!ReferenceEquals(shopper, SelectedShopper)) return;
 
         // Sales and payments are combined before sorting, so the two kinds interleave strictly by
         // date.

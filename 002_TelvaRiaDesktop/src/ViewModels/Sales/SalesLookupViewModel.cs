@@ -128,7 +128,11 @@ public partial class SalesLookupViewModel : ObservableObject
 
         try
         {
-            var result = await _remoteReceipts.FindAsync(SearchText);
+            var searched = SearchText;
+            var result = await _remoteReceipts.FindAsync(searched);
+            // The text changed while the search ran: this answer is for the old text, which
+            // OnSearchTextChanged has already let go of.
+            if (searched != SearchText) return;
 
             if (!result.Reached)
             {
@@ -220,7 +224,7 @@ public partial class SalesLookupViewModel : ObservableObject
     {
         ReprintMessage = string.Empty;
         // This is started without being awaited. If the selection changes quickly, an earlier,
-        // slower load can finish last and overwrite the lines of the newer selection.
+        // slower load finishes last; it then shows nothing, as its row is no longer selected.
         LoadDetailAsync(value);
     }
 
@@ -265,6 +269,8 @@ public partial class SalesLookupViewModel : ObservableObject
             .Where(p => productIds.Contains(p.Id))
             .ToDictionaryAsync(p => p.Id, p => p.Name);
 
+        if (!ReferenceEquals(row, SelectedRow)) return;
+
         SelectedOrderLines = new(items.Select(i => new SalesLookupLineViewModel
         {
             ProductName = names.TryGetValue(i.ProductId, out var name) ? name : "Unknown item",
@@ -277,19 +283,20 @@ public partial class SalesLookupViewModel : ObservableObject
     [RelayCommand]
     private async Task ReprintAsync()
     {
-        if (SelectedRow is null) return;
+        // The row is held for the whole print, as the selection may change while it runs.
+        if (SelectedRow is not { } row) return;
 
         ReprintMessage = "Printing…";
 
         // A remote sale is printed from the data the business unit sent, because its OrderId is
         // not in the local database.
-        var attempt = SelectedRow.Remote is { } remote
+        var attempt = row.Remote is { } remote
             ? await _receiptService.PrintRemoteReceiptAsync(remote, System.Windows.Application.Current.MainWindow)
-            : await _receiptService.PrintReceiptAsync(SelectedRow.OrderId, System.Windows.Application.Current.MainWindow);
+            : await _receiptService.PrintReceiptAsync(row.OrderId, System.Windows.Application.Current.MainWindow);
 
         // A failed attempt with no reason given leaves the message empty instead of "Printing…".
         ReprintMessage = attempt.Succeeded
-            ? $"Receipt {SelectedRow.ReceiptNumber} sent to the printer."
+            ? $"Receipt {row.ReceiptNumber} sent to the printer."
             : attempt.FailureReason ?? string.Empty;
     }
 }
