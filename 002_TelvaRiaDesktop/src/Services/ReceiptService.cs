@@ -240,7 +240,10 @@ public class ReceiptService
         return new ReceiptData(
             order, items, charges, productNames,
             receipt.CashierName, receipt.BusinessUnitName, branchLine, receipt.TerminalLabel,
-            _context.ResolvedSettings.ReceiptFooterText,
+            // This terminal's footer override wins here too, as on its own receipts.
+            !string.IsNullOrWhiteSpace(_terminalConfig.ReceiptFooterTextOverride)
+                ? _terminalConfig.ReceiptFooterTextOverride
+                : _context.ResolvedSettings.ReceiptFooterText,
             _terminalConfig.ReceiptHeaderNote,
             _terminalConfig.ReceiptLineStyle,
             _terminalConfig.ShowReceiptBarcode,
@@ -401,7 +404,8 @@ public class ReceiptService
             {
                 // A failure here is only logged; the dialog then opens on whatever printer it
                 // selects by default.
-                dialog.PrintQueue = new LocalPrintServer().GetPrintQueue(_terminalConfig.ReceiptPrinterName);
+                using var server = new LocalPrintServer();
+                dialog.PrintQueue = server.GetPrintQueue(_terminalConfig.ReceiptPrinterName);
             }
             catch (Exception ex)
             {

@@ -149,6 +149,9 @@ public class UpdateService
         // The timestamp is set before any early return. A failed, not-installed or unprovisioned
         // check still counts, so the next due check is a day away.
         _lastCheckedAt = DateTime.UtcNow;
+        // A release found by an earlier check is dropped, so a download after a failed check
+        // fetches nothing stale. A release already on disk stays pending.
+        _available = null;
 
         // A portable or un-installed copy cannot apply updates. Say so plainly.
         if (!IsUpdatable)
@@ -162,7 +165,7 @@ public class UpdateService
         {
             _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", _config.TerminalApiKey);
             var url = _config.SyncApiUrl.TrimEnd('/') + "/api/updates/latest?channel=stable";
-            var response = await _http.GetAsync(url, ct);
+            using var response = await _http.GetAsync(url, ct);
             if (!response.IsSuccessStatusCode)
                 return Failed($"The update server answered {(int)response.StatusCode}.");
 
