@@ -24,9 +24,10 @@ public static class FormField
         message.Visibility = Visibility.Visible;
         if (field is null) return;
 
-        // Captured BEFORE the danger brush is applied. The null guard keeps the first
-        // capture: re-reading after the first flip would capture DangerAccentBrush itself.
-        if (field.GetValue(RestingBorderBrushProperty) is null)
+        // Captured BEFORE the danger brush is applied. The unset guard keeps the first
+        // capture, a null brush included: re-reading after the first flip would capture
+        // DangerAccentBrush itself.
+        if (field.ReadLocalValue(RestingBorderBrushProperty) == DependencyProperty.UnsetValue)
             field.SetValue(RestingBorderBrushProperty, GetBorderBrush(field));
         SetBorderBrush(field, (Brush)Application.Current.Resources["DangerAccentBrush"]);
     }
@@ -40,8 +41,8 @@ public static class FormField
         message.Visibility = Visibility.Collapsed;
         if (field is null) return;
 
-        if (field.GetValue(RestingBorderBrushProperty) is Brush resting)
-            SetBorderBrush(field, resting);
+        if (field.ReadLocalValue(RestingBorderBrushProperty) != DependencyProperty.UnsetValue)
+            SetBorderBrush(field, (Brush)field.GetValue(RestingBorderBrushProperty));
     }
 
     /// <summary>

@@ -163,6 +163,12 @@ public partial class CatalogViewModel : ObservableRecipient
             // snapshot even when the filters stayed the same.
             ApplyFilters();
         }
+        catch (Exception ex)
+        {
+            // Most reloads are started from message handlers that nothing awaits, so a failure
+            // is logged here; the grid keeps its last products.
+            _logger.LogError(ex, "Reloading the product grid failed.");
+        }
         finally
         {
             _reloadGate.Release();

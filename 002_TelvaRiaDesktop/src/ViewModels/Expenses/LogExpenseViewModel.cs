@@ -137,10 +137,6 @@ public partial class LogExpenseViewModel : ObservableObject
                 var destPath = Path.Combine(receiptsDir, newFileName);
 
                 File.Copy(sourcePath, destPath, overwrite: true);
-                // The stored path points at the copy under app data, so the receipt survives the
-                // source file being moved or deleted.
-                ReceiptAttachmentPath = destPath;
-                HasReceipt = true;
 
                 if (ext.Equals(".pdf", StringComparison.OrdinalIgnoreCase))
                 {
@@ -160,6 +156,12 @@ public partial class LogExpenseViewModel : ObservableObject
                     bitmap.Freeze();
                     ReceiptPreview = bitmap;
                 }
+
+                // Attached only once the file has been copied and previewed. The stored path
+                // points at the copy under app data, so the receipt survives the source file being
+                // moved or deleted.
+                ReceiptAttachmentPath = destPath;
+                HasReceipt = true;
             }
             catch (Exception ex)
             {

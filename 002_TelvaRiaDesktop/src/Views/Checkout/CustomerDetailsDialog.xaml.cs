@@ -66,7 +66,8 @@ public partial class CustomerDetailsDialog : Window
         // the same number again.
         _lastLookedUp = normalised;
         var name = await _recallName(normalised);
-        if (string.IsNullOrWhiteSpace(name)) return;
+        // The number may have been edited while the lookup ran; its answer is then for another one.
+        if (string.IsNullOrWhiteSpace(name) || UgandaPhoneNumber.Normalise(PhoneBox.Text) != normalised) return;
 
         RecognisedText.Text = "Seen before — " + name;
         RecognisedText.Visibility = Visibility.Visible;
