@@ -1,7 +1,7 @@
 namespace TelvaRia.Core.Contracts.Sync;
 
 /// <summary>
-/// Conflict codes returned in SyncRejection.RejectionReason.
+/// Conflict codes returned in SyncRejectedItem.Code.
 /// Stable strings so a newer terminal can recognise an older peer's rejection.
 /// </summary>
 public static class SyncRejectionCodes
