@@ -5,7 +5,7 @@ using TelvaRia.Core.Contracts.Sync;
 
 namespace TelvaRia.Desktop.Services;
 
-/// <summary>Looks up a receipt that the server holds but this till does not. v0080.</summary>
+/// <summary>Looks up a receipt that the server holds but this till does not.</summary>
 public class RemoteReceiptService
 {
     // Short enough that a counter waiting on a refund is not left hanging when the link is bad.
@@ -34,7 +34,7 @@ public class RemoteReceiptService
 
     /// <summary>
     /// The receipt evidence of a sale made elsewhere in the tenant. The server is the single
-    /// authority on who may see a name or a tender [GS:314]; offline, the caller falls back to
+    /// authority on who may see a name or a tender; offline, the caller falls back to
     /// what the local database holds and says so plainly.
     /// </summary>
     public async Task<Result> FindAsync(string receiptNumber, CancellationToken ct = default)

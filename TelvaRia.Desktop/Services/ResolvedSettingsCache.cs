@@ -5,11 +5,10 @@ using TelvaRia.Core.Entities.Tenant;
 namespace TelvaRia.Desktop.Services;
 
 /// <summary>
-/// The last settings this till received from the server, kept on disk (S1 of its
-/// reconciliation, PAC 32). Recorded the moment the answer arrives - "what we last heard from
-/// the server" (*FD* 33.6) - so the page can say which view it is showing: the server's, this
-/// till's own, or none because nothing has been settled. "Stores last resolved settings locally
-/// - singleton" (*BTM* 8.7.4): one axis, one copy, not one per store.
+/// The last settings this till received from the server, kept on disk. Recorded the moment the
+/// answer arrives - what the till last heard from the server - so the page can say which view it
+/// is showing: the server's, this till's own, or none because nothing has been settled. Held as
+/// a singleton: one copy, not one per store.
 /// </summary>
 public class ResolvedSettingsCache
 {
