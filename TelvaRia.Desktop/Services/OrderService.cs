@@ -134,7 +134,7 @@ namespace TelvaRia.Desktop.Services
                     OrderId = order.Id,
                     ReceivedByUserId = _context.ActiveUser.Id,
                     Amount = order.AmountPaidNow,
-                    Mode = splitTenderMode ?? 0,
+                    Mode = splitTenderMode ?? PaymentMode.Cash,
                     MobileMoneyReference = splitTenderMode != PaymentMode.Cash ? mobileMoneyRef : null,
                     MobileMoneyPhone = splitTenderMode != PaymentMode.Cash ? NormalisePhone(mobileMoneyPhone) : null,
                     ReceivedAt = order.TransactionDate
