@@ -764,10 +764,10 @@ public class ReceiptService
 
     private static void AddTotalsSection(FlowDocument doc, LocalOrder order, IReadOnlyList<OrderCharge> charges, double contentWidth, bool isNarrow, bool showTaxBreakdown, string lineStyle)
     {
-        const double defaultLabelWidth = 90, narrowLabelWidth = 70;
-        const double minValueWidth = 60, minValueWidthNarrow = 50;
-        var labelWidth = isNarrow ? narrowLabelWidth : defaultLabelWidth;
-        var valueWidth = Math.Max(contentWidth - labelWidth, isNarrow ? minValueWidthNarrow : minValueWidth);
+        const double defaultAmountWidth = 90, narrowAmountWidth = 70;
+        const double minLabelWidth = 60, minLabelWidthNarrow = 50;
+        var amountWidth = isNarrow ? narrowAmountWidth : defaultAmountWidth;
+        var labelWidth = Math.Max(contentWidth - amountWidth, isNarrow ? minLabelWidthNarrow : minLabelWidth);
         var totalText = isNarrow ? 12.5 : 15.0;
         var otherText = isNarrow ? 10.0 : 12.0;
 
@@ -776,11 +776,10 @@ public class ReceiptService
             CellSpacing = 0,
             Margin = new Thickness(0, 2, 0, 2),
         };
-        // The first column, sized from valueWidth, holds the labels. The second, fixed at
-        // labelWidth, holds the right-aligned amounts. Example: 292 - 90 = 202 px for the labels
-        // at the default width.
-        table.Columns.Add(new TableColumn { Width = new GridLength(valueWidth) });
+        // The labels take what the fixed amount column leaves. Example: 292 - 90 = 202 px for the
+        // labels at the default width.
         table.Columns.Add(new TableColumn { Width = new GridLength(labelWidth) });
+        table.Columns.Add(new TableColumn { Width = new GridLength(amountWidth) });
         var group = new TableRowGroup();
 
         void AddRow(string label, string value, bool bold = false, double size = 12)
@@ -1092,16 +1091,16 @@ public class ReceiptService
     /// <summary>Subtotal / discount / VAT / charges / total due — same two-column table layout as the receipt's own totals, minus the payment/balance/split-payment lines (nothing's been paid yet), and VAT is shown regardless of ShowTaxBreakdown.</summary>
     private static void AddSalesOrderTotals(FlowDocument doc, SalesOrder order, double contentWidth, bool isNarrow)
     {
-        const double defaultLabelWidth = 90, narrowLabelWidth = 70;
-        const double minValueWidth = 60, minValueWidthNarrow = 50;
-        var labelWidth = isNarrow ? narrowLabelWidth : defaultLabelWidth;
-        var valueWidth = Math.Max(contentWidth - labelWidth, isNarrow ? minValueWidthNarrow : minValueWidth);
+        const double defaultAmountWidth = 90, narrowAmountWidth = 70;
+        const double minLabelWidth = 60, minLabelWidthNarrow = 50;
+        var amountWidth = isNarrow ? narrowAmountWidth : defaultAmountWidth;
+        var labelWidth = Math.Max(contentWidth - amountWidth, isNarrow ? minLabelWidthNarrow : minLabelWidth);
         var totalText = isNarrow ? 12.5 : 15.0;
         var otherText = isNarrow ? 10.0 : 12.0;
 
         var table = new Table { CellSpacing = 0, Margin = new Thickness(0, 2, 0, 2) };
-        table.Columns.Add(new TableColumn { Width = new GridLength(valueWidth) });
         table.Columns.Add(new TableColumn { Width = new GridLength(labelWidth) });
+        table.Columns.Add(new TableColumn { Width = new GridLength(amountWidth) });
         var group = new TableRowGroup();
 
         void AddRow(string label, string value, bool bold = false, double size = 12)
