@@ -25,13 +25,13 @@ public class LiveShopperBalanceService
     private readonly HttpClient _http;
     private readonly LocalTerminalConfig _config;
     private readonly ConnectivityService _connectivity;
-    private readonly Microsoft.Extensions.Logging.ILogger<LiveShopperBalanceService> _logger;
+    private readonly ILogger<LiveShopperBalanceService> _logger;
 
     public LiveShopperBalanceService(
         HttpClient http,
         LocalTerminalConfig config,
         ConnectivityService connectivity,
-        Microsoft.Extensions.Logging.ILogger<LiveShopperBalanceService> logger)
+        ILogger<LiveShopperBalanceService> logger)
     {
         _http = http;
         _config = config;

@@ -25,13 +25,13 @@ public class LiveStockService
     private readonly HttpClient _http;
     private readonly LocalTerminalConfig _config;
     private readonly ConnectivityService _connectivity;
-    private readonly Microsoft.Extensions.Logging.ILogger<LiveStockService> _logger;
+    private readonly ILogger<LiveStockService> _logger;
 
     public LiveStockService(
         HttpClient http,
         LocalTerminalConfig config,
         ConnectivityService connectivity,
-        Microsoft.Extensions.Logging.ILogger<LiveStockService> logger)
+        ILogger<LiveStockService> logger)
     {
         _http = http;
         _config = config;

@@ -70,9 +70,9 @@ public class ReceiptService
     private readonly IDbContextFactory<LocalDbContext> _factory;
     private readonly TerminalContextService _context;
     private readonly LocalTerminalConfig _terminalConfig;
-    private readonly Microsoft.Extensions.Logging.ILogger<ReceiptService> _logger;
+    private readonly ILogger<ReceiptService> _logger;
 
-    public ReceiptService(IDbContextFactory<LocalDbContext> factory, TerminalContextService context, LocalTerminalConfig terminalConfig, Microsoft.Extensions.Logging.ILogger<ReceiptService> logger)
+    public ReceiptService(IDbContextFactory<LocalDbContext> factory, TerminalContextService context, LocalTerminalConfig terminalConfig, ILogger<ReceiptService> logger)
     {
         _factory = factory;
         _context = context;
