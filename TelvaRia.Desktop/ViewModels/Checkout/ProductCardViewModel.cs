@@ -8,7 +8,7 @@ using TelvaRia.Desktop.Services;
 namespace TelvaRia.Desktop.ViewModels.Checkout;
 
 /// <summary>
-/// One card in the POS catalogue grid (:doc:`catalogue_assets_brief`). Carries
+/// One card in the POS catalogue grid. Carries
 /// the computed visual state (expired &gt; selected &gt; near-expiry &gt;
 /// low-stock &gt; normal) and a live cart-quantity ribbon.
 /// </summary>
@@ -25,12 +25,10 @@ public partial class ProductCardViewModel : ObservableObject
 
     public decimal Price { get; init; }
 
-    /// <summary>Offline-honest quantity, the total of <see cref="Stock"/>.
-    /// See :doc:`offline_cart_brief`.</summary>
+    /// <summary>Offline-honest quantity, the total of <see cref="Stock"/>.</summary>
     public int StockLevel => Stock.Total;
 
-    /// <summary>Sales not yet synced under this product — drives the badge.
-    /// See :doc:`offline_cart_brief`.</summary>
+    /// <summary>Sales not yet synced under this product — drives the badge.</summary>
     public bool HasPendingStock => Stock.HasPending;
 
     /// <summary>

@@ -6,8 +6,7 @@ using TelvaRia.Desktop.Services;
 
 namespace TelvaRia.Desktop.ViewModels.Checkout;
 
-/// <summary>One row in the in-call product-name autocomplete
-/// (:doc:`sales_order_brief`).</summary>
+/// <summary>One row in the in-call product-name autocomplete.</summary>
 public class ProductSuggestionItem
 {
     public Guid ProductId { get; init; }
@@ -40,8 +39,7 @@ public class ProductSuggestionItem
 
     public decimal ReorderLevel { get; init; }
 
-    /// <summary>True when this product has sales not yet in central inventory.
-    /// See :doc:`offline_cart_brief`.</summary>
+    /// <summary>True when this product has sales not yet in central inventory.</summary>
     public bool HasPendingStock => Stock.HasPending;
 
     /// <summary>

@@ -6,7 +6,7 @@ namespace TelvaRia.Desktop.ViewModels.Checkout;
 /// <summary>
 /// One free-form, editable "other fees" row on a sale — delivery, bank charge,
 /// a rounding adjustment. A tiny sibling of <see cref="CartItemViewModel"/>.
-/// Carries no product, stock, or VAT data. See :doc:`sale_charge_brief`.
+/// Carries no product, stock, or VAT data.
 /// </summary>
 public partial class SaleChargeViewModel : ObservableObject
 {

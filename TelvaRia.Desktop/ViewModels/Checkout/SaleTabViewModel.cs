@@ -19,7 +19,7 @@ public partial class SaleTabViewModel : ObservableObject
     public ObservableCollection<CartItemViewModel> Items { get; } = new();
 
     /// <summary>Editable "other fees" rows (delivery, bank charge …), each with
-    /// a description and an amount. See :doc:`sale_charge_brief`.</summary>
+    /// a description and an amount.</summary>
     public ObservableCollection<SaleChargeViewModel> Charges { get; } = new();
 
     [ObservableProperty] private string _label = DefaultLabel;
@@ -39,7 +39,7 @@ public partial class SaleTabViewModel : ObservableObject
         !string.IsNullOrWhiteSpace(CustomerName) || !string.IsNullOrWhiteSpace(CustomerPhone);
 
     /// <summary>"Name · phone" with absent parts omitted
-    /// (:doc:`customer_identity_brief`), or "Cash Sale" when no customer has
+    /// or "Cash Sale" when no customer has
     /// been identified.</summary>
     public string CustomerDisplay =>
         HasCustomer
@@ -89,18 +89,15 @@ public partial class SaleTabViewModel : ObservableObject
 
     partial void OnGrandTotalChanged(decimal value) => OnPropertyChanged(nameof(BadgeText));
 
-    /// <summary>The order a held bill came from (null for a regular sale) — see
-    /// :doc:`held_order_checkout_brief`.</summary>
+    /// <summary>The order a held bill came from (null for a regular sale).</summary>
     public SalesOrder? SourceSalesOrder { get; set; }
 
     /// <summary>The shopper attached to this bill, kept with the tab so switching
-    /// away and returning holds it. Null for a guest bill. See
-    /// :doc:`credit_sales_brief`.</summary>
+    /// away and returning holds it. Null for a guest bill.</summary>
     public Shopper? AttachedShopper { get; set; }
 
     /// <summary>
     /// Clears this bill so it reads as fresh and untouched, under the given label.
-    /// See :doc:`assets/ux_architecture_tab_bc_brief`.
     /// </summary>
     public void Reset(string label)
     {
