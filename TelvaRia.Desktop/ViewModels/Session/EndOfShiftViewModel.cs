@@ -236,12 +236,12 @@ public partial class EndOfShiftViewModel : ObservableObject
         var paperWidth = _terminalConfig.ReceiptPaperWidth;
         // Any configured width other than empty or "Default" is treated as receipt paper. The
         // report then shrinks to 0.75 scale with 8 padding.
-        var is80mm = !string.IsNullOrWhiteSpace(paperWidth) && paperWidth != "Default";
+        var isReceiptPaper = !string.IsNullOrWhiteSpace(paperWidth) && paperWidth != "Default";
 
-        var doc = BuildReportDocument(scale: is80mm ? 0.75 : 1.0);
+        var doc = BuildReportDocument(scale: isReceiptPaper ? 0.75 : 1.0);
         doc.PageHeight = dialog.PrintableAreaHeight;
-        doc.PageWidth = is80mm ? ReceiptService.ResolvePageWidth(paperWidth) : dialog.PrintableAreaWidth;
-        doc.PagePadding = new Thickness(is80mm ? 8 : 40);
+        doc.PageWidth = isReceiptPaper ? ReceiptService.ResolvePageWidth(paperWidth) : dialog.PrintableAreaWidth;
+        doc.PagePadding = new Thickness(isReceiptPaper ? 8 : 40);
 
         dialog.PrintDocument(((IDocumentPaginatorSource)doc).DocumentPaginator, "Shift Summary");
     }
