@@ -82,12 +82,12 @@ public partial class SaleViewModel : ObservableRecipient
             // _uiDispatcher and _activeTab are field initializers, so they already hold values
             // when this constructor body runs. That is true even though they are declared further
             // down.
-            Guid? switchedTo = _tabsOwnerUserId;
+            Guid? previousOwnerId = _tabsOwnerUserId;
             _tabsOwnerUserId = msg.User.Id;
 
             // The same user signing in again keeps their open bills. The first sign-in always
             // resets, because the owner starts as null.
-            if (switchedTo != msg.User.Id)
+            if (previousOwnerId != msg.User.Id)
                 _uiDispatcher.InvokeAsync(ResetTabs);
 
             _ = LoadProductSuggestionsAsync();
