@@ -468,7 +468,7 @@ public partial class SaleViewModel : ObservableRecipient
         // The first bill object is kept and reset, so the view's binding to it is never left
         // pointing at a removed tab.
         ActiveTab = Tabs[0];
-        ActiveTab.Reset("Bill 1");
+        ActiveTab.Reset(SaleTabViewModel.DefaultLabel);
         ActiveTab.IsActive = true;
         NewTabCommand.NotifyCanExecuteChanged();
         RefreshActiveTabProjection();
@@ -480,7 +480,7 @@ public partial class SaleViewModel : ObservableRecipient
         if (Tabs.Count == 1)
         {
             // The last bill cannot disappear — clear it instead.
-            tab.Reset("Bill 1");
+            tab.Reset(SaleTabViewModel.DefaultLabel);
             RefreshActiveTabProjection();
             return;
         }
