@@ -199,7 +199,7 @@ public partial class CatalogViewModel : ObservableRecipient
         // Stock held on other bills comes off this card's stock, floored at zero. For example,
         // stock 5 with 2 held elsewhere leaves 3, and stock 5 with 7 held elsewhere leaves 0. The
         // int cast drops any fraction, so 4.5 available becomes 4.
-        var available     = (int)Math.Max(0m, (decimal)card.StockLevel - heldElsewhere);
+        var available     = (int)Math.Max(0m, card.StockLevel - heldElsewhere);
 
         // Adding is refused once the cart already holds everything available. With 3 available and
         // 3 in the cart, nothing more goes in.
