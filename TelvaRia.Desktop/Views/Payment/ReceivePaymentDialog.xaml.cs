@@ -144,12 +144,12 @@ public partial class ReceivePaymentDialog : Window
         var mode = ModeCombo.SelectedItem as PaymentMode?;
         // True when the mode is not cash, or when cash is chosen and a shift is open. A null mode
         // also counts as not cash.
-        bool cashNeedsSession = mode != PaymentMode.Cash || _hasOpenSession;
+        bool modeOk = mode != PaymentMode.Cash || _hasOpenSession;
 
         if (amountOk) FormField.ClearError(AmountError, AmountInput);
         else FormField.ShowError(AmountError, "Enter an amount greater than zero.", AmountInput);
 
-        if (cashNeedsSession)
+        if (modeOk)
             FormField.ClearError(ModeError, ModeCombo);
         else
             FormField.ShowError(ModeError,
@@ -174,8 +174,8 @@ public partial class ReceivePaymentDialog : Window
 
         // Focus goes to the first failing field in form order. Mobile-money errors move no focus.
         if (!amountOk) AmountInput.Focus();
-        else if (!cashNeedsSession) ModeCombo.Focus();
+        else if (!modeOk) ModeCombo.Focus();
 
-        return amountOk && cashNeedsSession && mobileOk;
+        return amountOk && modeOk && mobileOk;
     }
 }
