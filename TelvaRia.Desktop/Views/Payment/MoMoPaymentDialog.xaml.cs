@@ -29,17 +29,17 @@ public partial class MoMoPaymentDialog : Window
         // Rewriting the box moves the caret back to the start, and the
         // recursive TextChanged it raises is what keeps the format tracking
         // every paste, autofill and correction that passes through here.
-        var formatted = UgandaPhoneNumber.Normalise(PhoneInput.Text);
-        if (formatted != PhoneInput.Text)
+        var normalised = UgandaPhoneNumber.Normalise(PhoneInput.Text);
+        if (normalised != PhoneInput.Text)
         {
-            PhoneInput.Text = formatted;
-            PhoneInput.CaretIndex = formatted.Length;
+            PhoneInput.Text = normalised;
+            PhoneInput.CaretIndex = normalised.Length;
             return;
         }
 
-        PhonePlaceholder.Visibility = formatted.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
+        PhonePlaceholder.Visibility = normalised.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
 
-        if (UgandaPhoneNumber.IsComplete(formatted))
+        if (UgandaPhoneNumber.IsComplete(normalised))
             FormField.ClearError(PhoneError, PhoneFieldBorder);
     }
 
