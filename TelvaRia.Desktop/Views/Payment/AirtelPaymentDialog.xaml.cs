@@ -98,7 +98,7 @@ public partial class AirtelPaymentDialog : Window
                 PhoneError,
                 PhoneInput.Text.Length == 0
                     ? "Enter the customer's phone number."
-                    : $"That is {PhoneInput.Text.Length} digits — a number needs {9}.",
+                    : $"That is {PhoneInput.Text.Length} digits — a number needs 9.",
                 PhoneFieldBorder);
         }
 

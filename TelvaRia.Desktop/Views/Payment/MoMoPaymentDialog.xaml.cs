@@ -80,7 +80,7 @@ public partial class MoMoPaymentDialog : Window
                 PhoneError,
                 PhoneInput.Text.Length == 0
                     ? "Enter the customer's phone number."
-                    : $"That is {PhoneInput.Text.Length} digits — a number needs {9}.",
+                    : $"That is {PhoneInput.Text.Length} digits — a number needs 9.",
                 PhoneFieldBorder);
 
         if (referenceOk)
