@@ -11,7 +11,7 @@ using TelvaRia.Infrastructure.Persistance;
 namespace TelvaRia.Desktop.Views.Payment;
 
 /// <summary>
-/// PIN pad for a branch manager's one-time approval to break a refund window. The cashier
+/// PIN pad for a branch manager's one-time approval of what a cashier may not do alone. The cashier
 /// picks a manager; that manager keys in their own PIN. On success the approving manager is
 /// exposed via ApprovedManager.
 /// </summary>
@@ -20,7 +20,7 @@ public partial class BranchManagerPinDialog : Window
     private readonly IDbContextFactory<LocalDbContext> _factory;
     private readonly Guid _businessUnitId;
     private readonly bool[] _dots = new bool[4];
-    private TelvaRia.Core.Entities.Users.LocalUser? _selectedManager;
+    private LocalUser? _selectedManager;
     private string _pin = string.Empty;
 
     public LocalUser? ApprovedManager { get; private set; }
