@@ -10,8 +10,8 @@ namespace TelvaRia.Desktop.Services;
 public class LocalTerminalConfig
 {
     /// <summary>
-    /// Lives under the per-user application data folder, matching the CurrentUser scope used to
-    /// encrypt the access key.
+    /// Lives in the terminal's data folder (see AppDataPaths); the access key in it is encrypted
+    /// for the current Windows user.
     /// </summary>
     private static readonly string FilePath = AppDataPaths.Combine("terminal.json");
 

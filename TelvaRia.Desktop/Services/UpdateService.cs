@@ -38,7 +38,7 @@ public class UpdateService
     // which only UpdateManager hands out, so they are held here until the cashier acts.
     private readonly SemaphoreSlim _gate = new(1, 1);
     private UpdateManager? _manager;
-    private UpdateInfo? _available;     // a release to DOWNLOAD (not yet on disk)
+    private UpdateInfo? _available;              // a release to DOWNLOAD (not yet on disk)
     private VelopackAsset? _pendingAsset;        // a release ALREADY downloaded, waiting for a restart
     private bool _isCritical;
     private string? _releaseMessage;

@@ -250,7 +250,7 @@ public partial class CustomersWithCreditViewModel : ObservableObject
         // Without a business unit the PIN dialog cannot find a manager, so access is refused.
         if (unit is null) return false;
 
-        var dialog = new TelvaRia.Desktop.Views.Payment.BranchManagerPinDialog(_dbFactory, unit.Id)
+        var dialog = new BranchManagerPinDialog(_dbFactory, unit.Id)
         {
             Owner = System.Windows.Application.Current.MainWindow
         };
